@@ -27,7 +27,7 @@ namespace JaldeZa
         public Atualizador(string updateUrl, string pastaCliente, string exeLauncher, bool podeAutoAtualizar)
         {
             _base = updateUrl.TrimEnd('/');
-            _pasta = Path.GetFullPath(pastaCliente).TrimEnd('\\');
+            _pasta = Path.GetFullPath(pastaCliente).TrimEnd(Path.DirectorySeparatorChar);
             _exe = Path.GetFullPath(exeLauncher);
             _podeAutoAtualizar = podeAutoAtualizar;
             ServicePointManager.DefaultConnectionLimit = Math.Max(ServicePointManager.DefaultConnectionLimit, 8);
@@ -97,8 +97,8 @@ namespace JaldeZa
                 if (seg == ".." || seg == "." || seg.Length == 0)
                     throw new InvalidDataException("caminho inválido no manifest: " + rel);
 
-            string full = Path.GetFullPath(Path.Combine(_pasta, rel.Replace('/', '\\')));
-            if (!full.StartsWith(_pasta + "\\", StringComparison.OrdinalIgnoreCase))
+            string full = Path.GetFullPath(Path.Combine(_pasta, rel.Replace('/', Path.DirectorySeparatorChar)));
+            if (!full.StartsWith(_pasta + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("caminho fora da pasta do jogo: " + rel);
             return full;
         }
@@ -236,7 +236,7 @@ namespace JaldeZa
 
                 res.Baixados = baixar.Count - (itemLauncher == null ? 0 : 1);
                 res.LauncherNovo = itemLauncher != null;
-                res.Status = baixar.Count > 0 ? StatusUpdate.Atualizado : StatusUpdate.AoDia;
+                res.Status = baixar.Count > 0 ? StatusUpdate.Atualizou : StatusUpdate.EmDia;
                 Log.Info("Atualização: " + res.Baixados + " arquivo(s), " + (_bytes / 1024) + " KB em " + sw.ElapsedMilliseconds + " ms");
             }
             catch (OperationCanceledException)

@@ -138,6 +138,8 @@ namespace JaldeZa
     }
 
     // ================================================================
+    internal enum Fase { Conectando, Verificando, Baixando, Concluido }
+
     internal sealed class Progresso
     {
         public Fase Fase;
@@ -145,6 +147,8 @@ namespace JaldeZa
         public long Bytes, BytesTotal;    // baixados
         public string Arquivo;            // arquivo em curso
     }
+
+    internal enum StatusUpdate { EmDia, Atualizou, Offline, Desligado, Erro }
 
     internal sealed class ResultadoUpdate
     {

@@ -64,9 +64,10 @@ namespace JaldeZa
             if (headless)
             {
                 // Sem interface: só verifica e atualiza.
-                Log.Console = AttachConsole(-1) || Console.IsOutputRedirected;
+                try { Log.Console = AttachConsole(-1) || Console.IsOutputRedirected; } catch { Log.Console = true; }
                 // The headless log goes to the game folder, with console output only when a
-                // console was attached or output is redirected.
+                // console was attached or output is redirected, or without kernel32 (Mono), where the
+                // process already writes to the terminal it was started from.
                 Log.Iniciar(Path.Combine(cfg.ClientDir, "launcher.log"));
                 return Headless(cfg, exe, Tem(args, "--verificar-tudo"));
             }
@@ -105,7 +106,7 @@ namespace JaldeZa
                 AppDomain.CurrentDomain.UnhandledException += delegate(object s, UnhandledExceptionEventArgs e)
                     { Log.Info("ERRO: " + e.ExceptionObject); };
                 // ReleaseMutex is reached only when this process owns the Mutex.
-                try { Application.Run(new JanelaPrincipal(cfg, exe, iniForcado, updated)); }
+                try { Application.Run(new JanelaPrincipal(cfg, exe, iniForcado, updated, false)); }
                 finally { unico.ReleaseMutex(); }
             }
             return 0;
@@ -124,7 +125,7 @@ namespace JaldeZa
         static int Headless(LauncherConfig cfg, string exe, bool verificarTudo)
         {
             Log.Info("Modo sem janela: pasta " + cfg.ClientDir + ", servidor de atualização " + cfg.UpdateUrl);
-            var u = new Atualizador(cfg.UpdateUrl, cfg.ClientDir, exe, headless: true);
+            var u = new Atualizador(cfg.UpdateUrl, cfg.ClientDir, exe, podeAutoAtualizar: true);
             // One line is logged per tenth of progress, using integer division. For example, 37 of
             // 120 gives 370 / 120 = 3.
             int ultimo = -1;
