@@ -5,6 +5,7 @@
 set -e
 cd "$(dirname "$0")/.."
 dotnet build src -nologo -v q
+mkdir -p stubs/atualizacao/files
 [ -f stubs/atualizacao/files/main.exe ] || mcs -nologo -out:stubs/atualizacao/files/main.exe stubs/jogo/Jogo.cs
 no_ar() { python3 -c "import socket; socket.create_connection(('127.0.0.1', $1), 1)" 2>/dev/null; }
 no_ar 8091 || { nohup python3 stubs/servidor_atualizacao.py >/tmp/servidor_atualizacao.log 2>&1 & }
