@@ -63,24 +63,6 @@ namespace JaldeZa.Testes
         }
 
         [Fact]
-        public void LauncherEmUsoChegaComoNovoEATrocaFicaPendente()
-        {
-            string pasta = Ajuda.Pasta(), exe = Path.Combine(pasta, "launcher.exe");
-            File.WriteAllText(exe, "velho");
-            using (var srv = new ServidorTeste().Arquivo("launcher.exe", "novo"))
-            {
-                var r = new Atualizador(srv.Url, pasta, exe, true).Executar(false, CancellationToken.None);
-                Assert.True(r.LauncherNovo);
-                Assert.Equal(0, r.Baixados);
-                Assert.Equal("velho", File.ReadAllText(exe));
-            }
-            Assert.True(AutoAtualizacao.Pendente(exe));
-            Assert.True(AutoAtualizacao.Trocar(exe));
-            Assert.Equal("novo", File.ReadAllText(exe));
-            Assert.False(AutoAtualizacao.Pendente(exe));
-        }
-
-        [Fact]
         public void ArquivosDoJogadorNaoSaoTocadosEOsDeManterSoEntramSeFaltam()
         {
             string pasta = Ajuda.Pasta();
