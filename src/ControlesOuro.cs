@@ -55,7 +55,6 @@ namespace JaldeZa
                 g.FillPolygon(seta, new[] { new PointF(r.X + 10 * S, cy), new PointF(r.X + 10 * S + a, cy - a), new PointF(r.X + 10 * S + a, cy + a) });
             using (var seta = new SolidBrush(_indice < _itens.Length - 1 ? Tema.Ouro : Tema.OuroEscuro))
                 g.FillPolygon(seta, new[] { new PointF(r.Right - 10 * S, cy), new PointF(r.Right - 10 * S - a, cy - a), new PointF(r.Right - 10 * S - a, cy + a) });
-            if (_indice < 0 || _indice >= _itens.Length) return;
             using (var br = new SolidBrush(ForeColor))
             using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 g.DrawString(_itens[_indice], Font, br, r, sf);

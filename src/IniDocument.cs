@@ -16,7 +16,7 @@ namespace JaldeZa
     // ================================================================
     internal sealed class IniDocument
     {
-        private static readonly Encoding Bytes = Encoding.GetEncoding(28591);
+        private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
         private readonly List<string> _linhas = new List<string>();   // sem a quebra
         private readonly List<string> _quebras = new List<string>();  // "\r\n", "\n" ou "" na última
         public bool Alterado;
@@ -26,7 +26,7 @@ namespace JaldeZa
         {
             var ini = new IniDocument();
             if (!File.Exists(caminho)) return ini;
-            string txt = File.ReadAllText(caminho, Bytes);
+            string txt = File.ReadAllText(caminho, Latin1);
             int i = 0;
             while (i < txt.Length)
             {
@@ -87,7 +87,7 @@ namespace JaldeZa
         {
             var sb = new StringBuilder();
             for (int i = 0; i < _linhas.Count; i++) sb.Append(_linhas[i]).Append(_quebras[i]);
-            File.WriteAllText(caminho, sb.ToString(), Bytes);
+            File.WriteAllText(caminho, sb.ToString(), Latin1);
         }
 
         private void Inserir(int pos, string linha)
