@@ -44,11 +44,13 @@ namespace JaldeZa
             }
         }
 
-        public static void Reabrir(string exe)
+        public static void Reabrir(string exe, string ini)
         {
             try
             {
-                Process.Start(new ProcessStartInfo(exe, "--updated") { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false });
+                // O novo lê o mesmo launcher.ini; caminho completo, porque a pasta de trabalho muda.
+                string args = "--updated" + (string.IsNullOrEmpty(ini) ? "" : " --ini \"" + Path.GetFullPath(ini) + "\"");
+                Process.Start(new ProcessStartInfo(exe, args) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false });
             }
             catch (Exception e) { Log.Info("Não deu para reabrir o launcher: " + e.Message); }
         }

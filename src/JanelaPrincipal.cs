@@ -342,7 +342,7 @@ namespace JaldeZa
                 // is changed.
                 if (AutoAtualizacao.Trocar(_exe))
                 {
-                    AutoAtualizacao.Reabrir(_exe);
+                    AutoAtualizacao.Reabrir(_exe, _iniForcado);
                     Close();
                     return;
                 }

@@ -53,7 +53,7 @@ namespace JaldeZa
             if (!updated && !headless && foto == null && AutoAtualizacao.Pendente(exe) && AutoAtualizacao.Trocar(exe))
             {
                 // The new launcher is started, and this process exits at once.
-                AutoAtualizacao.Reabrir(exe);
+                AutoAtualizacao.Reabrir(exe, iniForcado);
                 return 0;
             }
 

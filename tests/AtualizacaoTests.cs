@@ -60,6 +60,15 @@ namespace JaldeZa.Testes
             Assert.Equal("launcher velho", File.ReadAllText(exe + ".old"));
             AutoAtualizacao.LimparAntigo(exe);   // a abertura seguinte
             Assert.False(File.Exists(exe + ".old"));
+
+            // reaberto com o mesmo launcher.ini, pelo caminho completo
+            string args = Path.Combine(pasta, "args.txt"), antes = System.Environment.CurrentDirectory;
+            File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" > args.txt\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + exe).WaitForExit();
+            System.Environment.CurrentDirectory = pasta;
+            try { AutoAtualizacao.Reabrir(exe, "launcher.ini"); } finally { System.Environment.CurrentDirectory = antes; }
+            Ajuda.Esperar(() => File.Exists(args) && File.ReadAllText(args).Length > 0);
+            Assert.Equal("--updated --ini " + Path.Combine(pasta, "launcher.ini"), File.ReadAllText(args).Trim());
         }
 
         [Fact]
