@@ -82,6 +82,8 @@ namespace JaldeZa
         }
 
         protected override void OnClick(EventArgs e) { Marcado = !Marcado; base.OnClick(e); }
+        // o segundo de dois cliques rápidos chega como duplo clique
+        protected override void OnDoubleClick(EventArgs e) { Marcado = !Marcado; base.OnDoubleClick(e); }
 
         protected override void OnKeyDown(KeyEventArgs e)
         {

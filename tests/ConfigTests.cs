@@ -77,6 +77,10 @@ namespace JaldeZa.Testes
                 Ajuda.Chamar(sel[4], "OnKeyDown", new KeyEventArgs(Keys.Right));
                 Ajuda.Chamar(sel[4], "OnKeyDown", new KeyEventArgs(Keys.Right));   // já no último
                 Ajuda.Chamar(marcar[2], "OnClick", System.EventArgs.Empty);
+                // dois cliques rápidos no VSync: marca e desmarca (WM_LBUTTONDOWN, UP, DBLCLK, UP)
+                foreach (int msg in new[] { 0x201, 0x202, 0x203, 0x202 })
+                    Ajuda.Chamar(marcar[0], "WndProc", Message.Create(marcar[0].Handle, msg, (System.IntPtr)(msg & 1), (System.IntPtr)0xA000A));
+                Assert.False(marcar[0].Marcado);
                 Assert.True(nivel[1].Enabled);
                 Ajuda.Chamar(nivel[1], "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, nivel[1].Width, 5, 0));
                 Ajuda.Chamar(nivel[0], "OnKeyDown", new KeyEventArgs(Keys.Left));
