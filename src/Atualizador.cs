@@ -58,7 +58,7 @@ namespace JaldeZa
         {
             var req = (HttpWebRequest)WebRequest.Create(url + (url.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks);
             req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs;
-            req.UserAgent = "JallaRio-Launcher/1.0.0";
+            req.UserAgent = "JallaRio-Launcher/" + Program.Versao;
             req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             req.Proxy = null;
             using (var r = (HttpWebResponse)req.GetResponse())
@@ -290,7 +290,7 @@ namespace JaldeZa
                     req.ReadWriteTimeout = 30000;
                     req.KeepAlive = true;
                     req.Proxy = null;
-                    req.UserAgent = "JallaRio-Launcher/1.0.0";
+                    req.UserAgent = "JallaRio-Launcher/" + Program.Versao;
 
                     string sha256;
                     using (var r = (HttpWebResponse)req.GetResponse())

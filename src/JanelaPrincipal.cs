@@ -617,7 +617,7 @@ namespace JaldeZa
 
             using (var fraco = new SolidBrush(Color.FromArgb(120, Tema.TextoFraco)))
             using (var dir = new StringFormat { Alignment = StringAlignment.Far })
-                g.DrawString("launcher 1.0.0", _fPequeno, fraco,
+                g.DrawString("launcher " + Program.Versao, _fPequeno, fraco,
                     new RectangleF(660, 524, 274, 20), dir);
 
             // The transform is reset so the 1-pixel frame lands exactly on the client edge at any

@@ -14,7 +14,7 @@ namespace JaldeZa
             // o log recomeça a cada uso
             try { Directory.CreateDirectory(Path.GetDirectoryName(arquivo)); File.WriteAllText(arquivo, "", Encoding.UTF8); _arquivo = arquivo; }
             catch { _arquivo = Path.Combine(Path.GetTempPath(), "NorlaZa-launcher.log"); }
-            Info("JallaRio Launcher 1.0.0 em " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            Info(JanelaPrincipal.Titulo + " " + Program.Versao + " em " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
         public static void Info(string msg)

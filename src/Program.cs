@@ -95,7 +95,7 @@ namespace JaldeZa
                 if (!dono)
                 {
                     // Já existe um launcher aberto: traz a janela dele para a frente.
-                    IntPtr h = FindWindow(null, "JallaRio Launcher");
+                    IntPtr h = FindWindow(null, JanelaPrincipal.Titulo);
                     // Command 9 restores the window if it is minimized before bringing it forward.
                     if (h != IntPtr.Zero) { ShowWindow(h, /*SW_RESTORE*/9); SetForegroundWindow(h); }
                     return 0;
