@@ -21,8 +21,8 @@ namespace JaldeZa
         const int LW = 960, LH = 560;                 // tamanho lógico da tela
         const int WS_MINIMIZEBOX = 0x20000;
 
-        static readonly System.Globalization.CultureInfo PtBr =
-            new System.Globalization.CultureInfo("pt-BR");
+        static readonly CultureInfo PtBr =
+            new CultureInfo("pt-BR");
 
         static readonly RectangleF RNoticias = new RectangleF(
             22, 62, 272, 336);                                    // caixa das novidades
@@ -730,7 +730,7 @@ namespace JaldeZa
                 // The thumb is proportional to the visible fraction of the content, but never
                 // shorter than 24. For example, 672 units of content in the 280-unit box gives
                 // 280*280/672 ≈ 116.7.
-                float barra = Math.Max(24, trilha * RConteudo.Height / (float)_alturaNoticias);
+                float barra = Math.Max(24, trilha * RConteudo.Height / _alturaNoticias);
                 float max = _alturaNoticias - RConteudo.Height;
                 // The thumb travels the free part of the track in proportion to _rolagem out of
                 // its maximum.
