@@ -152,12 +152,12 @@ namespace JaldeZa
                 int n = man.Arquivos.Count, verificados = 0;
                 var acao = new byte[n];            // 0 ok | 1 baixar | 2 launcher novo
                 var locais = new string[n];
-                var po = new ParallelOptions
+                var opcoesVerificacao = new ParallelOptions
                 {
                     MaxDegreeOfParallelism = Math.Max(2, Math.Min(8, Environment.ProcessorCount)),
                     CancellationToken = cancelar
                 };
-                Parallel.For(0, n, po, delegate (int i)
+                Parallel.For(0, n, opcoesVerificacao, delegate (int i)
                 {
                     ItemManifesto it = man.Arquivos[i];
                     int v = Interlocked.Increment(ref verificados);
@@ -219,8 +219,8 @@ namespace JaldeZa
                         Interlocked.Exchange(ref ultimo, e);
                         Avisar(Fase.Baixando, Volatile.Read(ref _feitos), baixar.Count, Interlocked.Read(ref _bytes), total, arq);
                     };
-                    var po2 = new ParallelOptions { MaxDegreeOfParallelism = Paralelo, CancellationToken = cancelar };
-                    Parallel.ForEach(baixar, po2, delegate (KeyValuePair<ItemManifesto, string> kv)
+                    var opcoesDownload = new ParallelOptions { MaxDegreeOfParallelism = Paralelo, CancellationToken = cancelar };
+                    Parallel.ForEach(baixar, opcoesDownload, delegate (KeyValuePair<ItemManifesto, string> kv)
                     {
                         try { Baixar(kv.Key, kv.Value, cache, avisar, cancelar); Interlocked.Increment(ref _feitos); avisar(kv.Key.Caminho); }
                         catch (OperationCanceledException) { throw; }
@@ -278,10 +278,10 @@ namespace JaldeZa
         private void Baixar(ItemManifesto it, string destino, CacheHash cache, Action<string> avisar, CancellationToken cancelar)
         {
             string temp = destino + ".part";
-            int intentos = 1;
+            int tentativa = 1;
             while (true)
             {
-                long ate = 0;
+                long gravados = 0;
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(destino));
@@ -305,7 +305,7 @@ namespace JaldeZa
                             cancelar.ThrowIfCancellationRequested();
                             hash.TransformBlock(buf, 0, l, null, 0);  // hash sobre o mesmo bloco que vai pro disco
                             fs.Write(buf, 0, l);
-                            ate += l;
+                            gravados += l;
                             Interlocked.Add(ref _bytes, l);
                             avisar(it.Caminho);                       // throttle fica no avisar
                         }
@@ -313,8 +313,8 @@ namespace JaldeZa
                         sha256 = Hex(hash.Hash);
                     }
 
-                    if (ate != it.Tamanho || sha256 != it.Sha256)
-                        throw new InvalidDataException("conteúdo diferente do manifest (" + ate + " bytes)");
+                    if (gravados != it.Tamanho || sha256 != it.Sha256)
+                        throw new InvalidDataException("conteúdo diferente do manifest (" + gravados + " bytes)");
 
                     // só agora o arquivo toca o destino
                     if (File.Exists(destino))
@@ -335,12 +335,12 @@ namespace JaldeZa
                 }
                 catch (Exception e)
                 {
-                    Interlocked.Add(ref _bytes, -ate);    // não conta parcial na barra
+                    Interlocked.Add(ref _bytes, -gravados);    // não conta parcial na barra
                     TentarApagar(temp);
-                    if (intentos >= Tentativas) throw;
+                    if (tentativa >= Tentativas) throw;
                     Log.Info("Tentando de novo " + it.Caminho + ": " + e.Message);
-                    Thread.Sleep(400 * intentos);
-                    intentos++;
+                    Thread.Sleep(400 * tentativa);
+                    tentativa++;
                 }
             }
         }
