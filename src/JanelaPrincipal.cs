@@ -795,10 +795,10 @@ namespace JaldeZa
                 using (var caneta = new Pen(hover ? Color.White : Tema.Texto, 1.6f))
                 {
                     if (hover) g.FillPath(fundo, cx);
-                    float cxx = r.X + r.Width / 2, cyy = r.Y + r.Height / 2;
-                    if (b.Tipo == 2) g.DrawLine(caneta, cxx - 6, cyy + 1, cxx + 6, cyy + 1);
-                    else { g.DrawLine(caneta, cxx - 5.5f, cyy - 5.5f, cxx + 5.5f, cyy + 5.5f);
-                           g.DrawLine(caneta, cxx + 5.5f, cyy - 5.5f, cxx - 5.5f, cyy + 5.5f); }
+                    float centroX = r.X + r.Width / 2, centroY = r.Y + r.Height / 2;
+                    if (b.Tipo == 2) g.DrawLine(caneta, centroX - 6, centroY + 1, centroX + 6, centroY + 1);
+                    else { g.DrawLine(caneta, centroX - 5.5f, centroY - 5.5f, centroX + 5.5f, centroY + 5.5f);
+                           g.DrawLine(caneta, centroX + 5.5f, centroY - 5.5f, centroX - 5.5f, centroY + 5.5f); }
                 }
                 return;
             }
