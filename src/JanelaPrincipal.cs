@@ -21,8 +21,7 @@ namespace JaldeZa
         const int LW = 960, LH = 560;                 // tamanho lógico da tela
         const int WS_MINIMIZEBOX = 0x20000;
 
-        static readonly CultureInfo PtBr =
-            new CultureInfo("pt-BR");
+        static readonly CultureInfo PtBr = new CultureInfo("pt-BR");
 
         static readonly RectangleF RNoticias = new RectangleF(
             22, 62, 272, 336);                                    // caixa das novidades
